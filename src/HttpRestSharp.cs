@@ -1,0 +1,78 @@
+using Newtonsoft.Json;
+using RestSharp;
+using System.Net;
+
+namespace Zalrevia.Feishu
+{
+    public class HttpRestSharp
+    {
+        /// <summary>
+        /// get 请求
+        /// </summary>
+        /// <param name="url"></param>
+        /// <param name="headers"></param>
+        /// <returns></returns>
+        public async Task<T> GetAsync<T>(string url, Dictionary<string, string> headers, Dictionary<string, string> pragms = null)
+        {
+            var client = new RestClient(url);
+            var request = new RestRequest { Method = Method.Get };
+            if (pragms != null)
+            {
+                foreach (var item in pragms)
+                {
+                    request.AddParameter(item.Key, item.Value);
+                }
+            }
+            request.AddHeaders(headers ?? new Dictionary<string, string>());
+            var response = await client.ExecuteAsync(request);
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                return (T)Convert.ChangeType(response.ErrorMessage, typeof(T));
+            }
+            dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
+            return (T)res;
+        }
+
+        /// <summary>
+        /// post 请求
+        /// </summary>
+        /// <param name="url"></param>
+        /// <param name="headers"></param>
+        /// <returns></returns>
+        public async Task<T> PostAsync<T>(string url, object body = null, Dictionary<string, string> headers = null)
+        {
+            var client = new RestClient(url);
+            var request = new RestRequest { Method = Method.Post };
+            request.AddJsonBody(body ?? new object());
+            request.AddHeaders(headers ?? new Dictionary<string, string>());
+            var response = await client.ExecuteAsync(request);
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                return (T)Convert.ChangeType(response.ErrorMessage, typeof(T));
+            }
+            dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
+            return (T)res;
+        }
+
+        /// <summary>
+        /// patch 请求
+        /// </summary>
+        /// <param name="url"></param>
+        /// <param name="headers"></param>
+        /// <returns></returns>
+        public async Task<T> PatchAsync<T>(string url, object body = null, Dictionary<string, string> headers = null)
+        {
+            var client = new RestClient(url);
+            var request = new RestRequest { Method = Method.Patch };
+            request.AddJsonBody(body ?? new object());
+            request.AddHeaders(headers ?? new Dictionary<string, string>());
+            var response = await client.ExecuteAsync(request);
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                return (T)Convert.ChangeType(response.ErrorMessage, typeof(T));
+            }
+            dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
+            return (T)res;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zalrevia.Feishu
+{
+    public class OauthFeishuToken
+    {
+        public string access_token { get; set; }
+        public string refresh_token { get; set; }
+        public string token_type { get; set; }
+        public int expires_in { get; set; }
+        public int refresh_expires_in { get; set; }
+    }
+}
