@@ -25,7 +25,7 @@ namespace Zalrevia.Feishu
         public string QrCodeUrl()
         {
             var tokenModel = Options.Value;
-            StringBuilder builder = new StringBuilder("https://passport.feishu.cn/suite/passport/oauth/authorize");
+            StringBuilder builder = new StringBuilder(tokenModel.passport_url + "/suite/passport/oauth/authorize");
             Dictionary<string, string> dictionary = new Dictionary<string, string>()
             {
                 { "client_id", tokenModel.client_id},
@@ -50,7 +50,7 @@ namespace Zalrevia.Feishu
                 app_id = tokenModel.client_id,
                 app_secret = tokenModel.client_secret
             };
-            string uuid = "https://open.feishu.cn/open-apis/auth/v3/tenant_access_token/internal";
+            string uuid = Options.Value.open_url + "/open-apis/auth/v3/tenant_access_token/internal";
             dynamic res = await httpRestSharp.PostAsync<dynamic>(uuid, body);
             return (string)res.tenant_access_token;
         }
@@ -68,7 +68,7 @@ namespace Zalrevia.Feishu
             {
                 {"ContentType","application/x-www-form-urlencoded" },
             };
-            string uuid = "https://passport.feishu.cn/suite/passport/oauth/token";
+            string uuid = Options.Value.passport_url + "/suite/passport/oauth/token";
             var res = await httpRestSharp.PostAsync<OauthFeishuToken>(uuid, oauth, dictionary);
             return res;
         }
@@ -90,7 +90,7 @@ namespace Zalrevia.Feishu
                 grant_type = "refresh_token",
                 refresh_token = refresh_token
             };
-            string uuid = "https://passport.feishu.cn/suite/passport/oauth/token";
+            string uuid = Options.Value.passport_url + "/suite/passport/oauth/token";
             var res = await httpRestSharp.PostAsync<OauthFeishuToken>(uuid, body, dictionary);
             return res;
         }
@@ -106,7 +106,7 @@ namespace Zalrevia.Feishu
                 {"ContentType","application/x-www-form-urlencoded" },
                 {"Authorization",$"{token.token_type} {token.access_token}" }
             };
-            string uuid = "https://passport.feishu.cn/suite/passport/oauth/userinfo";
+            string uuid = Options.Value.passport_url + "/suite/passport/oauth/userinfo";
             var res = await httpRestSharp.GetAsync<OauthFeishuUserInfo>(uuid, dictionary);
             return res;
         }
@@ -128,7 +128,7 @@ namespace Zalrevia.Feishu
             {
                 query = query
             };
-            string uuid = "https://open.feishu.cn/open-apis/contact/v3/departments/search";
+            string uuid = Options.Value.open_url + "/open-apis/contact/v3/departments/search";
             var department = await httpRestSharp.PostAsync<OauthFeishuDepartments>(uuid, body, dictionary);
             return department;
         }
@@ -145,7 +145,7 @@ namespace Zalrevia.Feishu
             {
                 var headers = await TenantToken();
                 StringBuilder builder = new StringBuilder();
-                builder.Append("https://open.feishu.cn/open-apis/contact/v3/departments/0/children?fetch_child=true&page_size=50");
+                builder.Append(Options.Value.open_url + "/open-apis/contact/v3/departments/0/children?fetch_child=true&page_size=50");
                 if (!string.IsNullOrEmpty(page_token))
                 {
                     builder.Append($"&page_token={page_token}");
@@ -179,7 +179,7 @@ namespace Zalrevia.Feishu
             {
                 var headers = await TenantToken();
                 StringBuilder builder = new StringBuilder();
-                builder.Append($"https://open.feishu.cn/open-apis/contact/v3/users/find_by_department?page_size=50&department_id={department_id}");
+                builder.Append($"{Options.Value.open_url}/open-apis/contact/v3/users/find_by_department?page_size=50&department_id={department_id}");
                 if (!string.IsNullOrEmpty(page_token))
                 {
                     builder.Append($"&page_token={page_token}");
@@ -207,7 +207,7 @@ namespace Zalrevia.Feishu
         public async Task<FeishuMessage> SendMessage(MessageTemplate input)
         {
             Dictionary<string, string> dictionary = await TenantToken();
-            string uuid = "https://open.feishu.cn/open-apis/im/v1/messages?receive_id_type=open_id";
+            string uuid = Options.Value.open_url + "/open-apis/im/v1/messages?receive_id_type=open_id";
             var message = await httpRestSharp.PostAsync<FeishuMessage>(uuid, input, dictionary);
             return message;
         }
@@ -219,7 +219,7 @@ namespace Zalrevia.Feishu
         public async Task<FeishuMessage> UrgentMessage(string messageId, string[] openId, UrgentMethod mode)
         {
             Dictionary<string, string> dictionary = await TenantToken();
-            string uuid = $"https://open.feishu.cn/open-apis/im/v1/messages/{messageId}/{mode}?user_id_type=open_id";
+            string uuid = $"{Options.Value.open_url}/open-apis/im/v1/messages/{messageId}/{mode}?user_id_type=open_id";
             var body = new
             {
                 user_id_list = openId

@@ -7,5 +7,7 @@ namespace Zalrevia.Feishu
         public string client_secret { get; set; }
         public string code { get; set; }
         public string redirect_uri { get; set; }
+        public string open_url { get; set; } = "https://open.feishu.cn";
+        public string passport_url { get; set; } = "https://passport.feishu.cn";
     }
 }
