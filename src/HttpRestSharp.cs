@@ -14,7 +14,7 @@ namespace Zalrevia.Feishu
         /// <returns></returns>
         public async Task<T> GetAsync<T>(string url, Dictionary<string, string> headers, Dictionary<string, string> pragms = null)
         {
-            var client = new RestClient(url);
+            using var client = new RestClient(url);
             var request = new RestRequest { Method = Method.Get };
             if (pragms != null)
             {
@@ -25,9 +25,9 @@ namespace Zalrevia.Feishu
             }
             request.AddHeaders(headers ?? new Dictionary<string, string>());
             var response = await client.ExecuteAsync(request);
-            if (response.StatusCode != HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK && string.IsNullOrEmpty(response.Content))
             {
-                return (T)Convert.ChangeType(response.ErrorMessage, typeof(T));
+                throw response.ErrorException;
             }
             dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
             return (T)res;
@@ -41,14 +41,14 @@ namespace Zalrevia.Feishu
         /// <returns></returns>
         public async Task<T> PostAsync<T>(string url, object body = null, Dictionary<string, string> headers = null)
         {
-            var client = new RestClient(url);
+            using var client = new RestClient(url);
             var request = new RestRequest { Method = Method.Post };
             request.AddJsonBody(body ?? new object());
             request.AddHeaders(headers ?? new Dictionary<string, string>());
             var response = await client.ExecuteAsync(request);
-            if (response.StatusCode != HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK && string.IsNullOrEmpty(response.Content))
             {
-                return (T)Convert.ChangeType(response.ErrorMessage, typeof(T));
+                throw response.ErrorException;
             }
             dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
             return (T)res;
@@ -62,14 +62,14 @@ namespace Zalrevia.Feishu
         /// <returns></returns>
         public async Task<T> PatchAsync<T>(string url, object body = null, Dictionary<string, string> headers = null)
         {
-            var client = new RestClient(url);
+            using var client = new RestClient(url);
             var request = new RestRequest { Method = Method.Patch };
             request.AddJsonBody(body ?? new object());
             request.AddHeaders(headers ?? new Dictionary<string, string>());
             var response = await client.ExecuteAsync(request);
-            if (response.StatusCode != HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK && string.IsNullOrEmpty(response.Content))
             {
-                return (T)Convert.ChangeType(response.ErrorMessage, typeof(T));
+                throw response.ErrorException;
             }
             dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
             return (T)res;

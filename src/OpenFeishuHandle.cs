@@ -31,7 +31,7 @@ namespace Zalrevia.Feishu
                 { "client_id", tokenModel.client_id},
                 {"redirect_uri", System.Uri.EscapeDataString(tokenModel.redirect_uri)},
                 {"response_type","code" },
-                {"state","RANDOMSTATE" },
+                {"state", Guid.NewGuid().ToString("N") },
             };
             string urler = "?" + string.Join("&", dictionary.Select(x => x.Key + "=" + x.Value));
             builder.Append(urler);
@@ -62,7 +62,13 @@ namespace Zalrevia.Feishu
         public async Task<OauthFeishuToken> GetSingleFeishuUserAccessToken(string code)
         {
             //请使用 Content-Type: application/x-www-form-urlencoded
-            var oauth = Options.Value;
+            var oauth = new ZalreviaFeishuOptions
+            {
+                grant_type = Options.Value.grant_type,
+                client_id = Options.Value.client_id,
+                client_secret = Options.Value.client_secret,
+                redirect_uri = Options.Value.redirect_uri
+            };
             oauth.code = code;
             Dictionary<string, string> dictionary = new Dictionary<string, string>()
             {

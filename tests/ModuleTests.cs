@@ -33,10 +33,12 @@ namespace Zalrevia.Feishu.Tests
             });
             Assert.Equal("cli_test", application.ServiceProvider.GetRequiredService<IOptions<ZalreviaFeishuOptions>>().Value.client_id);
 
-            var url = application.ServiceProvider.GetRequiredService<IOpenFeishuHandle>().QrCodeUrl();
+            var handle = application.ServiceProvider.GetRequiredService<IOpenFeishuHandle>();
+            var url = handle.QrCodeUrl();
 
-            Assert.Equal("http://127.0.0.1:1/suite/passport/oauth/authorize?client_id=cli_test"
-                + "&redirect_uri=https%3A%2F%2Fhost.example%2Fcallback%3Ffrom%3Dfeishu&response_type=code&state=RANDOMSTATE", url);
+            Assert.StartsWith("http://127.0.0.1:1/suite/passport/oauth/authorize?client_id=cli_test"
+                + "&redirect_uri=https%3A%2F%2Fhost.example%2Fcallback%3Ffrom%3Dfeishu&response_type=code&state=", url);
+            Assert.NotEqual(url, handle.QrCodeUrl());
         }
 
         [Fact]

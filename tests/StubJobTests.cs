@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Volo.Abp;
 using Xunit;
 
 namespace Zalrevia.Feishu.Tests
@@ -49,7 +51,7 @@ namespace Zalrevia.Feishu.Tests
     public class StubJobTests : IClassFixture<FeishuStubFixture>, IDisposable
     {
         private readonly FeishuStubFixture stub;
-        private readonly List<IDisposable> applications = new List<IDisposable>();
+        private readonly List<IAbpApplicationWithInternalServiceProvider> applications = new List<IAbpApplicationWithInternalServiceProvider>();
 
         public StubJobTests(FeishuStubFixture stub)
         {
@@ -61,7 +63,7 @@ namespace Zalrevia.Feishu.Tests
             applications.ForEach(x => x.Dispose());
         }
 
-        private async Task<IOpenFeishuHandle> Handle(string client_secret = "stub_app_secret")
+        private async Task<IOpenFeishuHandle> Handle(string client_secret = "stub_app_secret", string url = null)
         {
             var application = await ModuleTests.StartHost(new Dictionary<string, string>
             {
@@ -69,8 +71,8 @@ namespace Zalrevia.Feishu.Tests
                 { "client_id", "cli_stub_app" },
                 { "client_secret", client_secret },
                 { "redirect_uri", "http://127.0.0.1:1/callback" },
-                { "open_url", stub.Url },
-                { "passport_url", stub.Url },
+                { "open_url", url ?? stub.Url },
+                { "passport_url", url ?? stub.Url },
             });
             applications.Add(application);
             return application.ServiceProvider.GetRequiredService<IOpenFeishuHandle>();
@@ -82,11 +84,12 @@ namespace Zalrevia.Feishu.Tests
         private static async Task<string> SignIn(IOpenFeishuHandle handle)
         {
             using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            var response = await client.GetAsync(handle.QrCodeUrl());
+            var url = handle.QrCodeUrl();
+            var response = await client.GetAsync(url);
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             var location = response.Headers.Location.ToString();
             Assert.StartsWith("http://127.0.0.1:1/callback?code=", location);
-            Assert.EndsWith("&state=RANDOMSTATE", location);
+            Assert.EndsWith(url.Substring(url.IndexOf("&state=")), location);
             return location.Split('?', '&')[1].Substring("code=".Length);
         }
 
@@ -96,6 +99,7 @@ namespace Zalrevia.Feishu.Tests
             var handle = await Handle();
             Assert.StartsWith("t-", await handle.GetSingleFeishuTenantAccessToken());
             Assert.Null(await (await Handle("wrong_secret")).GetSingleFeishuTenantAccessToken());
+            await Assert.ThrowsAsync<HttpRequestException>(async () => await (await Handle(url: "http://127.0.0.1:1")).GetSingleFeishuTenantAccessToken());
         }
 
         [Fact]
@@ -107,8 +111,9 @@ namespace Zalrevia.Feishu.Tests
             Assert.Equal("Bearer", token.token_type);
             Assert.NotEmpty(token.access_token);
             Assert.NotEmpty(token.refresh_token);
-            Assert.Null(await handle.GetSingleFeishuUserAccessToken(code));
-            Assert.Null(await (await Handle("wrong_secret")).GetSingleFeishuUserAccessToken(await SignIn(handle)));
+            Assert.Null(applications[0].ServiceProvider.GetRequiredService<IOptions<ZalreviaFeishuOptions>>().Value.code);
+            Assert.Null((await handle.GetSingleFeishuUserAccessToken(code)).access_token);
+            Assert.Null((await (await Handle("wrong_secret")).GetSingleFeishuUserAccessToken(await SignIn(handle))).access_token);
         }
 
         [Fact]
@@ -124,6 +129,7 @@ namespace Zalrevia.Feishu.Tests
             Assert.Equal("ou_lina", user.open_id);
             Assert.Equal("on_lina", user.union_id);
             Assert.Equal("https://avatars.example.com/lina_240.png", user.avatar_middle);
+            await Assert.ThrowsAsync<HttpRequestException>(async () => await (await Handle(url: "http://127.0.0.1:1")).GetSingleFeishuUserInfo(refreshed));
         }
 
         [Fact]
@@ -164,6 +170,7 @@ namespace Zalrevia.Feishu.Tests
             var urgent = await handle.UrgentMessage(message.data.message_id, new[] { "ou_wei", "ou_min" }, UrgentMethod.urgent_phone);
             Assert.Equal(0, urgent.code);
             Assert.Equal(new[] { "ou_min" }, urgent.data.invalid_user_id_list);
+            Assert.Equal(230001, (await handle.UrgentMessage("om_nosuch", new[] { "ou_wei" }, UrgentMethod.urgent_app)).code);
         }
 
         [Fact]

@@ -29,7 +29,7 @@ string? Bearer(HttpRequest request) =>
 bool IsTenant(HttpRequest request) => Bearer(request) is { } token && tenantTokens.ContainsKey(token);
 string? SignedInUser(HttpRequest request) => Bearer(request) is { } token && userTokens.TryGetValue(token, out var openId) ? openId : null;
 IResult Answer(object data) => Results.Json(new { code = 0, msg = "success", data });
-IResult Refuse(int code, string msg) => Results.Json(new { code, msg, data = new { } });
+IResult Refuse(int code, string msg) => Results.Json(new { code, msg, data = new { } }, statusCode: 400);
 IResult Page(List<JsonNode> items, HttpRequest request)
 {
     var size = int.TryParse(request.Query["page_size"], out var asked) && asked > 0 ? Math.Min(asked, maxPageSize) : maxPageSize;
