@@ -12,13 +12,13 @@ namespace Zalrevia.Feishu
         /// <param name="url"></param>
         /// <param name="headers"></param>
         /// <returns></returns>
-        public async Task<T> GetAsync<T>(string url, Dictionary<string, string> headers, Dictionary<string, string> pragms = null)
+        public async Task<T> GetAsync<T>(string url, Dictionary<string, string> headers, Dictionary<string, string> parameters = null)
         {
             using var client = new RestClient(url);
             var request = new RestRequest { Method = Method.Get };
-            if (pragms != null)
+            if (parameters != null)
             {
-                foreach (var item in pragms)
+                foreach (var item in parameters)
                 {
                     request.AddParameter(item.Key, item.Value);
                 }
@@ -29,8 +29,7 @@ namespace Zalrevia.Feishu
             {
                 throw response.ErrorException;
             }
-            dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
-            return (T)res;
+            return JsonConvert.DeserializeObject<T>(response.Content);
         }
 
         /// <summary>
@@ -50,8 +49,7 @@ namespace Zalrevia.Feishu
             {
                 throw response.ErrorException;
             }
-            dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
-            return (T)res;
+            return JsonConvert.DeserializeObject<T>(response.Content);
         }
 
         /// <summary>
@@ -71,8 +69,7 @@ namespace Zalrevia.Feishu
             {
                 throw response.ErrorException;
             }
-            dynamic res = JsonConvert.DeserializeObject(response.Content, typeof(T));
-            return (T)res;
+            return JsonConvert.DeserializeObject<T>(response.Content);
         }
     }
 }
