@@ -33,8 +33,7 @@ namespace Zalrevia.Feishu
                 {"response_type","code" },
                 {"state", Guid.NewGuid().ToString("N") },
             };
-            string urler = "?" + string.Join("&", dictionary.Select(x => x.Key + "=" + x.Value));
-            builder.Append(urler);
+            builder.Append("?" + string.Join("&", dictionary.Select(x => x.Key + "=" + x.Value)));
             return builder.ToString();
         }
 
@@ -50,8 +49,8 @@ namespace Zalrevia.Feishu
                 app_id = tokenModel.client_id,
                 app_secret = tokenModel.client_secret
             };
-            string uuid = Options.Value.open_url + "/open-apis/auth/v3/tenant_access_token/internal";
-            dynamic res = await httpRestSharp.PostAsync<dynamic>(uuid, body);
+            string url = Options.Value.open_url + "/open-apis/auth/v3/tenant_access_token/internal";
+            dynamic res = await httpRestSharp.PostAsync<dynamic>(url, body);
             return (string)res.tenant_access_token;
         }
 
@@ -74,8 +73,8 @@ namespace Zalrevia.Feishu
             {
                 {"ContentType","application/x-www-form-urlencoded" },
             };
-            string uuid = Options.Value.passport_url + "/suite/passport/oauth/token";
-            var res = await httpRestSharp.PostAsync<OauthFeishuToken>(uuid, oauth, dictionary);
+            string url = Options.Value.passport_url + "/suite/passport/oauth/token";
+            var res = await httpRestSharp.PostAsync<OauthFeishuToken>(url, oauth, dictionary);
             return res;
         }
 
@@ -96,8 +95,8 @@ namespace Zalrevia.Feishu
                 grant_type = "refresh_token",
                 refresh_token = refresh_token
             };
-            string uuid = Options.Value.passport_url + "/suite/passport/oauth/token";
-            var res = await httpRestSharp.PostAsync<OauthFeishuToken>(uuid, body, dictionary);
+            string url = Options.Value.passport_url + "/suite/passport/oauth/token";
+            var res = await httpRestSharp.PostAsync<OauthFeishuToken>(url, body, dictionary);
             return res;
         }
 
@@ -112,8 +111,8 @@ namespace Zalrevia.Feishu
                 {"ContentType","application/x-www-form-urlencoded" },
                 {"Authorization",$"{token.token_type} {token.access_token}" }
             };
-            string uuid = Options.Value.passport_url + "/suite/passport/oauth/userinfo";
-            var res = await httpRestSharp.GetAsync<OauthFeishuUserInfo>(uuid, dictionary);
+            string url = Options.Value.passport_url + "/suite/passport/oauth/userinfo";
+            var res = await httpRestSharp.GetAsync<OauthFeishuUserInfo>(url, dictionary);
             return res;
         }
 
@@ -134,8 +133,8 @@ namespace Zalrevia.Feishu
             {
                 query = query
             };
-            string uuid = Options.Value.open_url + "/open-apis/contact/v3/departments/search";
-            var department = await httpRestSharp.PostAsync<OauthFeishuDepartments>(uuid, body, dictionary);
+            string url = Options.Value.open_url + "/open-apis/contact/v3/departments/search";
+            var department = await httpRestSharp.PostAsync<OauthFeishuDepartments>(url, body, dictionary);
             return department;
         }
 
@@ -156,8 +155,8 @@ namespace Zalrevia.Feishu
                 {
                     builder.Append($"&page_token={page_token}");
                 }
-                string uuid = builder.ToString();
-                var res = await httpRestSharp.GetAsync<OauthFeishuDepartments>(uuid, headers);
+                string url = builder.ToString();
+                var res = await httpRestSharp.GetAsync<OauthFeishuDepartments>(url, headers);
                 if (department == null)
                 {
                     department = res;
@@ -190,8 +189,8 @@ namespace Zalrevia.Feishu
                 {
                     builder.Append($"&page_token={page_token}");
                 }
-                string uuid = builder.ToString();
-                var res = await httpRestSharp.GetAsync<OauthFeishuDepartmentUsers>(uuid, headers);
+                string url = builder.ToString();
+                var res = await httpRestSharp.GetAsync<OauthFeishuDepartmentUsers>(url, headers);
                 if (departmentUser == null)
                 {
                     departmentUser = res;
@@ -213,8 +212,8 @@ namespace Zalrevia.Feishu
         public async Task<FeishuMessage> SendMessage(MessageTemplate input)
         {
             Dictionary<string, string> dictionary = await TenantToken();
-            string uuid = Options.Value.open_url + "/open-apis/im/v1/messages?receive_id_type=open_id";
-            var message = await httpRestSharp.PostAsync<FeishuMessage>(uuid, input, dictionary);
+            string url = Options.Value.open_url + "/open-apis/im/v1/messages?receive_id_type=open_id";
+            var message = await httpRestSharp.PostAsync<FeishuMessage>(url, input, dictionary);
             return message;
         }
 
@@ -225,22 +224,22 @@ namespace Zalrevia.Feishu
         public async Task<FeishuMessage> UrgentMessage(string messageId, string[] openId, UrgentMethod mode)
         {
             Dictionary<string, string> dictionary = await TenantToken();
-            string uuid = $"{Options.Value.open_url}/open-apis/im/v1/messages/{messageId}/{mode}?user_id_type=open_id";
+            string url = $"{Options.Value.open_url}/open-apis/im/v1/messages/{messageId}/{mode}?user_id_type=open_id";
             var body = new
             {
                 user_id_list = openId
             };
-            var message = await httpRestSharp.PatchAsync<FeishuMessage>(uuid, body, dictionary);
+            var message = await httpRestSharp.PatchAsync<FeishuMessage>(url, body, dictionary);
             return message;
         }
 
         //统一返回飞书token
         private async Task<Dictionary<string, string>> TenantToken()
         {
-            var node = await GetSingleFeishuTenantAccessToken();
+            var tenantAccessToken = await GetSingleFeishuTenantAccessToken();
             return new Dictionary<string, string>()
             {
-                {"Authorization", "Bearer " + node }
+                {"Authorization", "Bearer " + tenantAccessToken }
             };
         }
     }
